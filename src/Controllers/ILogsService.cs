@@ -1,0 +1,7 @@
+namespace ApiDigitalSilo.Controllers
+{
+    public interface ILogsService
+    {
+        void LogError(string message);
+    }
+}

@@ -1,0 +1,28 @@
+using System.Collections.Generic;
+
+namespace ApiDigitalSilo.Models;
+
+public class Usuario
+{
+    public byte IdUsuario { get; set; }
+
+    public byte FkIdDepartamento { get; set; }
+
+    public byte FkIdRol { get; set; }
+
+    public string? Cedula { get; set; }
+
+    public string UserName { get; set; } = null!;
+
+    public string Contrasena { get; set; } = null!;
+
+    public string? Nombre { get; set; }
+
+    public string Estado { get; set; } = null!;
+
+    public virtual ICollection<Bitacora> Bitacoras { get; set; } = new List<Bitacora>();
+
+    public virtual Departamento FkIdDepartamentoNavigation { get; set; } = null!;
+
+    public virtual Rol FkIdRolNavigation { get; set; } = null!;
+}
