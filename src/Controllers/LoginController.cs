@@ -1,0 +1,64 @@
+using System.Security.Claims;
+using System.Text;
+using ApiDigitalSilo.Models;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.IdentityModel.JsonWebTokens;
+using Microsoft.IdentityModel.Tokens;
+
+namespace ApiDigitalSilo.Controllers
+{
+    [Route("api/[controller]")]
+    [ApiController]
+    public class LoginController : ControllerBase
+    {
+        private readonly DigitalSiloDbContext dbContext;
+        private IConfiguration configuration;
+        private ILogsService logs;
+
+        public LoginController(DigitalSiloDbContext context, IConfiguration config, ILogsService iLogs)
+        {
+            dbContext = context;
+            configuration = config;
+            logs = iLogs;
+        }
+
+        [HttpPost]
+        public async Task<ActionResult<Login>> Post([FromBody] Login login)
+        {
+            try
+            {
+                Usuario? usuario = await dbContext.Usuarios.Include(u => u.FkIdRolNavigation)
+                    .FirstOrDefaultAsync(u => u.UserName == login.User && u.Contrasena == login.Pass && u.Estado != "Inactivo");
+
+                if (usuario == null)
+                {
+                    return Unauthorized("Usuario o contrasena incorrectos.");
+                }
+
+                var descriptor = new SecurityTokenDescriptor
+                {
+                    Subject = new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, usuario.UserName) }),
+                    Issuer = configuration["Jwt:Issuer"],
+                    Audience = configuration["Jwt:Issuer"],
+                    Expires = DateTime.UtcNow.AddHours(8),
+                    SigningCredentials = new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes(configuration["Jwt:Key"]!)), SecurityAlgorithms.HmacSha256)
+                };
+
+                return new Login
+                {
+                    User = usuario.UserName,
+                    Name = usuario.Nombre,
+                    IdRol = usuario.FkIdRol.ToString(),
+                    RolNombre = usuario.FkIdRolNavigation.RolNombre,
+                    Token = new JsonWebTokenHandler().CreateToken(descriptor)
+                };
+            }
+            catch (Exception ex)
+            {
+                logs.LogError("Usuario: " + login.User + ". Funcion: LoginController.Post(). Error en: " + ex.Message);
+                return StatusCode(500, "Error interno del servidor");
+            }
+        }
+    }
+}
