@@ -61,7 +61,7 @@ namespace ApiDigitalSilo.Controllers
 
 
         [HttpGet("{id}")]
-        async Task<ActionResult<Receta>> Get(int id)
+        public async Task<ActionResult<Receta>> Get(int id)
         {
             Receta lst = new Receta();
 
@@ -214,7 +214,7 @@ namespace ApiDigitalSilo.Controllers
                         var serviceBitacora = new ServiceBitacora(dbContext, configuration, logs);
                         await serviceBitacora.UpdateBitacora(username, "DELETE", "Receta", "Se elimino la receta codigo: " + code + " nombre:" + nombre);
 
-                        return Ok(new { Message = "Se elimino el usuario" });
+                        return Ok(new { Message = "Se elimino la receta" });
                     }
                     else
                     {

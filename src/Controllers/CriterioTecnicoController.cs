@@ -77,7 +77,7 @@ namespace ApiDigitalSilo.Controllers
                 ServiceBitacora bitacora = new ServiceBitacora(dbContext, configuration, logs);
                 // The audit entry is written only after the save succeeds, so a failed update
                 // leaves no trail.
-                await bitacora.UpdateBitacora(username, "UPDATE", "Receta", "Actualizando receta, datos: " +detalle);
+                await bitacora.UpdateBitacora(username, "UPDATE", "CriterioTecnico", "Actualizando criterio tecnico, datos: " +detalle);
 
                 return Ok();
             }
@@ -132,7 +132,7 @@ namespace ApiDigitalSilo.Controllers
                 await dbContext.SaveChangesAsync();
 
                 ServiceBitacora bitacora = new ServiceBitacora(dbContext, configuration, logs);
-                await bitacora.UpdateBitacora(username, "DELETE", "Usuario", "Se elimino el CriterioTecnico codigo: " + code+" nombre:"+ nombre);
+                await bitacora.UpdateBitacora(username, "DELETE", "CriterioTecnico", "Se elimino el CriterioTecnico codigo: " + code+" nombre:"+ nombre);
 
                 return Ok(new { mensaje = "Se elimino el CriterioTecnico" });
             }
@@ -140,9 +140,7 @@ namespace ApiDigitalSilo.Controllers
             {
                 this.logs.LogError("Usuario: " + username + ". Funcion: Delete(CriterioTecnico dato). Error: " + ex.Message);
 
-                // Errors end as 204 rather than an error status, so callers cannot tell a failed
-                // delete from a missing body.
-                return NoContent();
+                return BadRequest();
             }
         }
 

@@ -92,9 +92,7 @@ namespace ApiDigitalSilo.Controllers
             }
             catch (Exception ex)
             {
-                // The interpolated braces contain the literal 0, so the message always shows 0
-                // before the exception text.
-                logs.LogError($"Error al crear el departamento: {0}  {ex.Message}");
+                logs.LogError($"Error al crear el departamento: {ex.Message}");
                 return StatusCode(StatusCodes.Status500InternalServerError, "Error interno del servidor. No se pudo crear el departamento."); // Retorna código 500
             }
         }
