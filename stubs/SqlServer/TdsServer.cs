@@ -56,34 +56,41 @@ public static class TdsServer
                 var (type, message) = Receive(stream);
                 var output = new MemoryStream();
                 var w = new BinaryWriter(output);
-                switch (type)
+                try
                 {
-                    case 0x12: // PRELOGIN: VERSION 16.0 and ENCRYPTION 0x02 (not supported)
-                        w.Write(new byte[] { 0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 16, 0, 0, 0, 0, 0, 2 });
-                        break;
-                    case 0x10: // LOGIN7: any login is accepted
-                        byte[] name = Encoding.Unicode.GetBytes("SqlServerStandIn");
-                        w.Write(new byte[] { 0xE3, 8, 0, 7, 5, 0x09, 0x04, 0xD0, 0x00, 0x34, 0 }); // ENVCHANGE SQL collation
-                        w.Write((byte)0xAD);
-                        w.Write((ushort)(10 + name.Length));
-                        w.Write(new byte[] { 1, 0x74, 0, 0, 4, (byte)(name.Length / 2) });
-                        w.Write(name);
-                        w.Write(new byte[] { 16, 0, 0, 0 });
-                        Done(w, 0, 0);
-                        break;
-                    case 0x01: // SQL batch
-                        int headers = BitConverter.ToInt32(message);
-                        Execute(w, Encoding.Unicode.GetString(message, headers, message.Length - headers), new List<SqliteParameter>());
-                        break;
-                    case 0x03: // RPC
-                        Rpc(w, new BinaryReader(new MemoryStream(message)));
-                        break;
-                    case 0x06: // attention
-                        Done(w, 0x20, 0);
-                        break;
-                    default:
-                        Error(w, "Request type " + type + " is not supported by the SQL Server stand-in.");
-                        break;
+                    switch (type)
+                    {
+                        case 0x12: // PRELOGIN: VERSION 16.0 and ENCRYPTION 0x02 (not supported)
+                            w.Write(new byte[] { 0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 16, 0, 0, 0, 0, 0, 2 });
+                            break;
+                        case 0x10: // LOGIN7: any login is accepted
+                            byte[] name = Encoding.Unicode.GetBytes("SqlServerStandIn");
+                            w.Write(new byte[] { 0xE3, 8, 0, 7, 5, 0x09, 0x04, 0xD0, 0x00, 0x34, 0 }); // ENVCHANGE SQL collation
+                            w.Write((byte)0xAD);
+                            w.Write((ushort)(10 + name.Length));
+                            w.Write(new byte[] { 1, 0x74, 0, 0, 4, (byte)(name.Length / 2) });
+                            w.Write(name);
+                            w.Write(new byte[] { 16, 0, 0, 0 });
+                            Done(w, 0, 0);
+                            break;
+                        case 0x01: // SQL batch
+                            int headers = BitConverter.ToInt32(message);
+                            Execute(w, Encoding.Unicode.GetString(message, headers, message.Length - headers), new List<SqliteParameter>());
+                            break;
+                        case 0x03: // RPC
+                            Rpc(w, new BinaryReader(new MemoryStream(message)));
+                            break;
+                        case 0x06: // attention
+                            Done(w, 0x20, 0);
+                            break;
+                        default:
+                            throw new NotSupportedException("Request type " + type + " is not supported by the SQL Server stand-in.");
+                    }
+                }
+                catch (Exception e) // SQLite's errors and what the stand-in can't read reach the client as an SQL error
+                {
+                    output.SetLength(0);
+                    Error(w, e.Message);
                 }
                 Send(stream, output.ToArray());
             }
@@ -125,10 +132,7 @@ public static class TdsServer
     {
         r.BaseStream.Position = r.ReadInt32();
         if (r.ReadUInt16() != 0xFFFF || r.ReadUInt16() != 10)
-        {
-            Error(w, "Only sp_executesql is supported by the SQL Server stand-in.");
-            return;
-        }
+            throw new NotSupportedException("Only sp_executesql is supported by the SQL Server stand-in.");
         r.ReadUInt16();
         var values = new List<object?>();
         var parameters = new List<SqliteParameter>();
@@ -138,10 +142,7 @@ public static class TdsServer
             byte status = r.ReadByte();
             object? value = ReadValue(r);
             if ((status & 2) != 0)
-            {
-                Error(w, "The parameterized query expects the parameter '" + name + "', which was not supplied.");
-                return;
-            }
+                throw new ArgumentException("The parameterized query expects the parameter '" + name + "', which was not supplied.");
             if (values.Count >= 2) parameters.Add(new SqliteParameter(name, value ?? DBNull.Value));
             values.Add(value);
         }
@@ -210,47 +211,38 @@ public static class TdsServer
     {
         lock (db)
         {
-            long start = w.BaseStream.Position;
-            try
+            using var command = new SqliteCommand(Translate(sql), db);
+            command.Parameters.AddRange(parameters);
+            using var reader = command.ExecuteReader();
+            if (reader.FieldCount == 0)
             {
-                using var command = new SqliteCommand(Translate(sql), db);
-                command.Parameters.AddRange(parameters);
-                using var reader = command.ExecuteReader();
-                if (reader.FieldCount == 0)
-                {
-                    Done(w, 0x10, reader.RecordsAffected);
-                    return;
-                }
-                var schema = reader.GetSchemaTable();
-                var types = new string[reader.FieldCount];
-                w.Write((byte)0x81); // COLMETADATA
-                w.Write((ushort)types.Length);
-                for (int i = 0; i < types.Length; i++)
-                {
-                    var column = schema.Rows[i];
-                    // a column of no table takes the type of its final CAST, else int
-                    string cast = Regex.Match(reader.GetName(i), @"AS (\w+)\)\s*END$").Groups[1].Value;
-                    types[i] = declared.GetValueOrDefault(column["BaseTableName"] + "." + column["BaseColumnName"]) ?? (cast != "" ? cast : "int");
-                    w.Write(0);
-                    w.Write((ushort)1); // nullable
-                    WriteType(w, types[i]);
-                    byte[] name = Encoding.Unicode.GetBytes(reader.GetName(i));
-                    w.Write((byte)(name.Length / 2));
-                    w.Write(name);
-                }
-                long rows = 0;
-                for (; reader.Read(); rows++)
-                {
-                    w.Write((byte)0xD1); // ROW
-                    for (int i = 0; i < types.Length; i++) WriteValue(w, types[i], reader, i);
-                }
-                Done(w, 0x10, rows);
+                Done(w, 0x10, reader.RecordsAffected);
+                return;
             }
-            catch (Exception e) when (e is SqliteException or NotSupportedException or FormatException or InvalidCastException)
+            var schema = reader.GetSchemaTable();
+            var types = new string[reader.FieldCount];
+            w.Write((byte)0x81); // COLMETADATA
+            w.Write((ushort)types.Length);
+            for (int i = 0; i < types.Length; i++)
             {
-                w.BaseStream.SetLength(start);
-                Error(w, e.Message);
+                var column = schema.Rows[i];
+                // a column of no table takes the type of its final CAST, else int
+                string cast = Regex.Match(reader.GetName(i), @"AS (\w+)\)\s*END$").Groups[1].Value;
+                types[i] = declared.GetValueOrDefault(column["BaseTableName"] + "." + column["BaseColumnName"]) ?? (cast != "" ? cast : "int");
+                w.Write(0);
+                w.Write((ushort)1); // nullable
+                WriteType(w, types[i]);
+                byte[] name = Encoding.Unicode.GetBytes(reader.GetName(i));
+                w.Write((byte)(name.Length / 2));
+                w.Write(name);
             }
+            long rows = 0;
+            for (; reader.Read(); rows++)
+            {
+                w.Write((byte)0xD1); // ROW
+                for (int i = 0; i < types.Length; i++) WriteValue(w, types[i], reader, i);
+            }
+            Done(w, 0x10, rows);
         }
     }
 
