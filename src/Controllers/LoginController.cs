@@ -1,8 +1,9 @@
 using System.Security.Claims;
-using System.Text;
 using ApiDigitalSilo.Models;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Options;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
 
@@ -13,13 +14,14 @@ namespace ApiDigitalSilo.Controllers
     public class LoginController : ControllerBase
     {
         private readonly DigitalSiloDbContext dbContext;
-        private IConfiguration configuration;
+        private TokenValidationParameters validation;
         private ILogsService logs;
 
-        public LoginController(DigitalSiloDbContext context, IConfiguration config, ILogsService iLogs)
+        // The token is signed with the key, issuer and audience that the "Bearer" scheme validates
+        public LoginController(DigitalSiloDbContext context, IOptionsMonitor<JwtBearerOptions> bearer, ILogsService iLogs)
         {
             dbContext = context;
-            configuration = config;
+            validation = bearer.Get("Bearer").TokenValidationParameters;
             logs = iLogs;
         }
 
@@ -39,10 +41,10 @@ namespace ApiDigitalSilo.Controllers
                 var descriptor = new SecurityTokenDescriptor
                 {
                     Subject = new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, usuario.UserName) }),
-                    Issuer = configuration["Jwt:Issuer"],
-                    Audience = configuration["Jwt:Issuer"],
+                    Issuer = validation.ValidIssuer,
+                    Audience = validation.ValidAudience,
                     Expires = DateTime.UtcNow.AddHours(8),
-                    SigningCredentials = new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes(configuration["Jwt:Key"]!)), SecurityAlgorithms.HmacSha256)
+                    SigningCredentials = new SigningCredentials(validation.IssuerSigningKey, SecurityAlgorithms.HmacSha256)
                 };
 
                 return new Login
