@@ -14,7 +14,16 @@ namespace SqlServerStandIn;
 public static class TdsServer
 {
     static readonly SqliteConnection db = new("Data Source=:memory:;Foreign Keys=True");
-    static readonly Dictionary<string, string> declared = new(StringComparer.OrdinalIgnoreCase); // "Tabla.Columna" -> tipo T-SQL
+    static readonly Dictionary<string, SqlType> declared = new(StringComparer.OrdinalIgnoreCase); // "Tabla.Columna" -> tipo T-SQL
+
+    /// <summary>A T-SQL type, read once: its lower-case name and the numbers in its brackets ("decimal", [5, 2]).</summary>
+    record SqlType(string Kind, int[] Args)
+    {
+        public static SqlType Parse(string name, string args) =>
+            new(name.ToLowerInvariant(), Regex.Matches(args, @"\d+").Select(m => int.Parse(m.Value)).ToArray());
+
+        public int Size => Kind switch { "tinyint" => 1, "smallint" => 2, "bigint" => 8, _ => 4 };
+    }
 
     public static void Main(string[] args)
     {
@@ -28,8 +37,8 @@ public static class TdsServer
     {
         string schema = File.ReadAllText(schemaPath);
         foreach (Match table in Regex.Matches(schema, @"CREATE TABLE (?:\[dbo\]\.)?\[?(\w+)\]? \((.*?)\n\);", RegexOptions.Singleline))
-            foreach (Match column in Regex.Matches(table.Groups[2].Value, @"^\s+(\w+) (\w+(?:\([\d, ]+\))?)", RegexOptions.Multiline))
-                declared[table.Groups[1].Value + "." + column.Groups[1].Value] = column.Groups[2].Value;
+            foreach (Match column in Regex.Matches(table.Groups[2].Value, @"^\s+(\w+) (\w+)(\([\d, ]+\))?", RegexOptions.Multiline))
+                declared[table.Groups[1].Value + "." + column.Groups[1].Value] = SqlType.Parse(column.Groups[2].Value, column.Groups[3].Value);
         db.Open();
         using (var command = new SqliteCommand(Translate(Regex.Replace(schema, @"\w+ IDENTITY\(1,1\)", "INTEGER")), db))
             command.ExecuteNonQuery();
@@ -201,11 +210,14 @@ public static class TdsServer
     {
         sql = Regex.Replace(sql, @"SET (NOCOUNT|IMPLICIT_TRANSACTIONS) \w+;|\[dbo\]\.|\bN(?=')", "");
         var top = Regex.Match(sql, @"\bTOP\s*\((.+?)\)\s*");
-        if (top.Success) sql = sql.Remove(top.Index, top.Length).TrimEnd(' ', ';', '\r', '\n') + " LIMIT " + top.Groups[1].Value;
+        sql = MoveToEnd(sql, top, " LIMIT " + top.Groups[1].Value);
         var output = Regex.Match(sql, @"\bOUTPUT\s+(.+?)\s+(?=VALUES|WHERE)", RegexOptions.Singleline);
-        if (output.Success) sql = sql.Remove(output.Index, output.Length).TrimEnd(' ', ';', '\r', '\n') + " RETURNING " + output.Groups[1].Value.Replace("INSERTED.", "");
-        return sql;
+        return MoveToEnd(sql, output, " RETURNING " + output.Groups[1].Value.Replace("INSERTED.", ""));
     }
+
+    // Takes the clause out of the statement and ends the statement with its SQLite form
+    static string MoveToEnd(string sql, Match clause, string end) =>
+        clause.Success ? sql.Remove(clause.Index, clause.Length).TrimEnd(' ', ';', '\r', '\n') + end : sql;
 
     static void Execute(BinaryWriter w, string sql, List<SqliteParameter> parameters)
     {
@@ -220,7 +232,7 @@ public static class TdsServer
                 return;
             }
             var schema = reader.GetSchemaTable();
-            var types = new string[reader.FieldCount];
+            var types = new SqlType[reader.FieldCount];
             w.Write((byte)0x81); // COLMETADATA
             w.Write((ushort)types.Length);
             for (int i = 0; i < types.Length; i++)
@@ -228,7 +240,7 @@ public static class TdsServer
                 var column = schema.Rows[i];
                 // a column of no table takes the type of its final CAST, else int
                 string cast = Regex.Match(reader.GetName(i), @"AS (\w+)\)\s*END$").Groups[1].Value;
-                types[i] = declared.GetValueOrDefault(column["BaseTableName"] + "." + column["BaseColumnName"]) ?? (cast != "" ? cast : "int");
+                types[i] = declared.GetValueOrDefault(column["BaseTableName"] + "." + column["BaseColumnName"]) ?? SqlType.Parse(cast != "" ? cast : "int", "");
                 w.Write(0);
                 w.Write((ushort)1); // nullable
                 WriteType(w, types[i]);
@@ -246,18 +258,12 @@ public static class TdsServer
         }
     }
 
-    static string Kind(string type) => Regex.Match(type, @"^\w+").Value.ToLowerInvariant();
-
-    static int Size(string type) => Kind(type) switch { "tinyint" => 1, "smallint" => 2, "bigint" => 8, _ => 4 };
-
-    static byte[] PrecisionAndScale(string type) => Regex.Matches(type, @"\d+").Select(m => byte.Parse(m.Value)).ToArray();
-
-    static void WriteType(BinaryWriter w, string type)
+    static void WriteType(BinaryWriter w, SqlType type)
     {
-        switch (Kind(type))
+        switch (type.Kind)
         {
             case "tinyint" or "smallint" or "int" or "bigint":
-                w.Write(new byte[] { 0x26, (byte)Size(type) });
+                w.Write(new byte[] { 0x26, (byte)type.Size });
                 break;
             case "bit":
                 w.Write(new byte[] { 0x68, 1 });
@@ -266,8 +272,7 @@ public static class TdsServer
                 w.Write(new byte[] { 0x2A, 7 });
                 break;
             case "decimal" or "numeric":
-                w.Write(new byte[] { 0x6C, 17 });
-                w.Write(PrecisionAndScale(type));
+                w.Write(new byte[] { 0x6C, 17, (byte)type.Args[0], (byte)type.Args[1] });
                 break;
             default: // NVARCHAR with the collation of the login
                 w.Write(new byte[] { 0xE7, 0x40, 0x1F, 0x09, 0x04, 0xD0, 0x00, 0x34 });
@@ -275,13 +280,13 @@ public static class TdsServer
         }
     }
 
-    static void WriteValue(BinaryWriter w, string type, SqliteDataReader reader, int i)
+    static void WriteValue(BinaryWriter w, SqlType type, SqliteDataReader reader, int i)
     {
         bool isNull = reader.IsDBNull(i);
-        switch (Kind(type))
+        switch (type.Kind)
         {
             case "tinyint" or "smallint" or "int" or "bigint":
-                int size = isNull ? 0 : Size(type);
+                int size = isNull ? 0 : type.Size;
                 w.Write((byte)size);
                 w.Write(BitConverter.GetBytes(isNull ? 0 : reader.GetInt64(i)), 0, size);
                 break;
@@ -305,8 +310,7 @@ public static class TdsServer
                     w.Write((byte)0);
                     break;
                 }
-                byte[] ps = PrecisionAndScale(type);
-                var value = SqlDecimal.ConvertToPrecScale(new SqlDecimal(reader.GetDecimal(i)), ps[0], ps[1]);
+                var value = SqlDecimal.ConvertToPrecScale(new SqlDecimal(reader.GetDecimal(i)), type.Args[0], type.Args[1]);
                 w.Write((byte)17);
                 w.Write((byte)(value.IsPositive ? 1 : 0));
                 foreach (int part in value.Data) w.Write(part);
