@@ -129,6 +129,7 @@ namespace ApiDigitalSilo.Controllers
             {
                 // Manejar la excepción
                 logs.LogError("Usuario: " + username + ". Funcion: Post(Receta dato). Error: " + ex.Message);
+                return BadRequest();
             }
 
             return Ok("Se guardo la receta");
@@ -196,7 +197,7 @@ namespace ApiDigitalSilo.Controllers
 
         // DELETE api/<CicloAplicacionController>/5
         [HttpDelete("{code}")]
-        public async Task<IActionResult> Delete(int code)
+        public async Task<IActionResult> Delete(byte code)
         {
 
             try
@@ -221,7 +222,7 @@ namespace ApiDigitalSilo.Controllers
                         logs.LogError("Usuario: " + username + ". Funcion: DeleteReceta(int code). Error eliminando la receta id: " + code + " nombre:" + nombre);
 
                         // Si no se eliminó ninguna fila, la receta no fue encontrada.
-                        return StatusCode(500, "Error al eliminar la receta.");
+                        return NotFound();
                     }
 
                 }

@@ -134,6 +134,8 @@ namespace ApiDigitalSilo.Controllers
             catch (Exception e)
             {
                 logs.LogError("Usuario: " + username + ". Funcion: Post(Usuario dato). Error: " + e.Message);
+
+                return BadRequest();
             }
 
             return Ok("Se guardo el usuario");
@@ -168,11 +170,11 @@ namespace ApiDigitalSilo.Controllers
         }
 
         [HttpDelete("{code}")]
-        public async Task<IActionResult> DeleteUsuario(int code)
+        public async Task<IActionResult> DeleteUsuario(byte code)
         {
             try
             {
-                Usuario search = await dbContext.Usuarios.FindAsync((byte)code);
+                Usuario search = await dbContext.Usuarios.FindAsync(code);
 
                 if (search != null)
                 {
@@ -186,6 +188,8 @@ namespace ApiDigitalSilo.Controllers
 
                     return Ok(new { message = "Se elimino el usuario" });
                 }
+
+                return NotFound();
             }
             catch (Exception e)
             {

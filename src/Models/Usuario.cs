@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace ApiDigitalSilo.Models;
 
@@ -14,6 +15,7 @@ public class Usuario
 
     public string UserName { get; set; } = null!;
 
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWriting)]
     public string Contrasena { get; set; } = null!;
 
     public string? Nombre { get; set; }

@@ -106,7 +106,11 @@ public class ApiTests : IClassFixture<ApiFixture>
         int id = (int)ana["idUsuario"]!;
 
         await Success(await client.PutAsJsonAsync("api/Usuario", usuario with { idUsuario = id, nombre = "Ana Maria" }));
-        Assert.Equal("Ana Maria", (string?)(await Json(await client.GetAsync($"api/Usuario/{id}")))["nombre"]);
+        var guardado = await Json(await client.GetAsync($"api/Usuario/{id}"));
+        Assert.Equal("Ana Maria", (string?)guardado["nombre"]);
+        Assert.Null(guardado["contrasena"]);
+        // an id past the tinyint key's range deactivates no other user
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.DeleteAsync($"api/Usuario/{id + 256}")).StatusCode);
         await Success(await Login("ana", "clave"));
 
         await Success(await client.DeleteAsync($"api/Usuario/{id}"));
@@ -123,6 +127,7 @@ public class ApiTests : IClassFixture<ApiFixture>
         var receta = new { idReceta = 7, abreviatura = "MZ", recetaDetalle = "Maiz", ciclo = "Verano" };
 
         await Success(await client.PostAsJsonAsync("api/CicloAplicacion", receta));
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("api/CicloAplicacion", receta)).StatusCode);
         Assert.Equal("Maiz", (string?)(await Json(await client.GetAsync("api/CicloAplicacion/7")))["recetaDetalle"]);
 
         await Success(await client.PutAsJsonAsync("api/CicloAplicacion", receta with { recetaDetalle = "Maiz tardio" }));
@@ -139,8 +144,8 @@ public class ApiTests : IClassFixture<ApiFixture>
     {
         var client = await SignIn();
 
-        // no department 250: the insert breaks its foreign key, and the controller answers as before
-        await Success(await client.PostAsJsonAsync("api/Usuario", new { fkIdDepartamento = 250, fkIdRol = 1, cedula = "9", userName = "x", contrasena = "x", nombre = "x", estado = "Activo" }));
+        // no department 250: the insert breaks its foreign key, and the controller answers 400
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("api/Usuario", new { fkIdDepartamento = 250, fkIdRol = 1, cedula = "9", userName = "x", contrasena = "x", nombre = "x", estado = "Activo" })).StatusCode);
 
         Assert.Contains(api.Errors, e => e.StartsWith("Usuario: admin. Funcion: Post(Usuario dato). Error: "));
     }
