@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using ApiDigitalSilo.Models;
 using ApiDigitalSilo.Services;
 using Dapper;
@@ -23,7 +24,7 @@ namespace ApiDigitalSilo.Controllers
             dbContext = context;
             configuration = config;
             logs = iLogs;
-            username = httpContextAccessor.HttpContext?.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name")?.Value;
+            username = httpContextAccessor.HttpContext?.User.FindFirst(ClaimTypes.Name)?.Value;
             stringCon = configuration.GetConnectionString("conexion");
         }
 

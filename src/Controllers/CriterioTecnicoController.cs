@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using ApiDigitalSilo.Models;
 using ApiDigitalSilo.Services;
 
@@ -30,7 +31,7 @@ namespace ApiDigitalSilo.Controllers
             logs = iLogs;
             // Read once per request from the name claim; stays null when no HttpContext or claim
             // exists, and the audit and log text then carry an empty user.
-            username = httpContextAccessor.HttpContext?.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name")?.Value;
+            username = httpContextAccessor.HttpContext?.User.FindFirst(ClaimTypes.Name)?.Value;
             stringCon = configuration.GetConnectionString("conexion");
         }
 

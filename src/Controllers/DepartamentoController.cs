@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using ApiDigitalSilo.Models;
 using ApiDigitalSilo.Services;
 
@@ -28,7 +29,7 @@ namespace ApiDigitalSilo.Controllers
             logs = iLogs;
             // Taken from the request that creates this controller; null when the name claim is
             // missing.
-            username = httpContextAccessor.HttpContext?.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name")?.Value;
+            username = httpContextAccessor.HttpContext?.User.FindFirst(ClaimTypes.Name)?.Value;
             stringCon = configuration.GetConnectionString("conexion");
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Claims;
 using System.Threading.Tasks;
 using ApiDigitalSilo.Models;
 using ApiDigitalSilo.Services;
@@ -35,7 +36,7 @@ namespace ApiDigitalSilo.Controllers
             this.dbContext = context;
             configuration = config;
             logs = iLogs;
-            username = httpContextAccessor.HttpContext?.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name")?.Value;
+            username = httpContextAccessor.HttpContext?.User.FindFirst(ClaimTypes.Name)?.Value;
             stringCon = configuration.GetConnectionString("conexion");
         }
 
