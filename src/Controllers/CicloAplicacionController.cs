@@ -54,7 +54,7 @@ namespace ApiDigitalSilo.Controllers
             catch (Exception ex)
             {
                 logs.LogError("Usuario: " + username + ". Funcion: RecetaController.Get(). Error en: " + ex.Message);
-                return StatusCode(500, "Error interno del servidor");
+                return StatusCode(StatusCodes.Status500InternalServerError, "Error interno del servidor");
             }
 
             return Ok(lst);
@@ -96,7 +96,7 @@ namespace ApiDigitalSilo.Controllers
             catch (Exception ex)
             {
                 logs.LogError("Usuario: " + username + ". Funcion: RecetaController.Get(int id). Error en: " + ex.Message);
-                return StatusCode(500, "Error interno del servidor");
+                return StatusCode(StatusCodes.Status500InternalServerError, "Error interno del servidor");
             }
 
             return Ok(lst);
@@ -233,7 +233,7 @@ namespace ApiDigitalSilo.Controllers
                 logs.LogError("Usuario: " + username + ". Funcion: DeleteReceta(int code). Error en: " + e.Message);
             }
 
-            return StatusCode(500, "Error interno del servidor");
+            return StatusCode(StatusCodes.Status500InternalServerError, "Error interno del servidor");
         }
 
         private string GetNameRecipe(int code)

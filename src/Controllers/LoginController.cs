@@ -59,7 +59,7 @@ namespace ApiDigitalSilo.Controllers
             catch (Exception ex)
             {
                 logs.LogError("Usuario: " + login.User + ". Funcion: LoginController.Post(). Error en: " + ex.Message);
-                return StatusCode(500, "Error interno del servidor");
+                return StatusCode(StatusCodes.Status500InternalServerError, "Error interno del servidor");
             }
         }
     }

@@ -53,7 +53,7 @@ namespace ApiDigitalSilo.Controllers
             {
                 logs.LogError("Usuario: " + username + ". Funcion: UsuarioController.Get(). Error en: " + e.Message);
 
-                return StatusCode(500, "Error interno del servidor");
+                return StatusCode(StatusCodes.Status500InternalServerError, "Error interno del servidor");
             }
         }
 
@@ -101,7 +101,7 @@ namespace ApiDigitalSilo.Controllers
             {
                 logs.LogError("Usuario: " + username + ". Funcion: UsuarioController.Get(int id). Error en: " + e.Message);
 
-                return StatusCode(500, "Error interno del servidor");
+                return StatusCode(StatusCodes.Status500InternalServerError, "Error interno del servidor");
             }
 
             return Ok(us);
@@ -197,7 +197,7 @@ namespace ApiDigitalSilo.Controllers
                 logs.LogError("Usuario: " + username + ". Funcion: DeleteUsuario(int code). Error en: " + e.Message);
             }
 
-            return StatusCode(500, "Error interno del servidor");
+            return StatusCode(StatusCodes.Status500InternalServerError, "Error interno del servidor");
         }
 
         // Funciones
