@@ -20,8 +20,7 @@ namespace ApiDigitalSilo.Controllers
         [HttpGet]
         public async Task<ActionResult<IEnumerable<Bitacora>>> GetBitacoras()
         {
-            var bitacora = await _context.Bitacoras.ToListAsync();
-            return bitacora;
+            return await _context.Bitacoras.ToListAsync();
         }
 
         // GET: api/Bitacora/5

@@ -45,9 +45,7 @@ namespace ApiDigitalSilo.Controllers
                                 FROM 
                                     Receta r";
 
-                    var recetas = await connection.QueryAsync<Receta>(query);
-
-                    lst = (List<Receta>)recetas;
+                    lst = (List<Receta>)await connection.QueryAsync<Receta>(query);
 
                 }
             }
@@ -64,7 +62,7 @@ namespace ApiDigitalSilo.Controllers
         [HttpGet("{id}")]
         public async Task<ActionResult<Receta>> Get(int id)
         {
-            Receta lst = new Receta();
+            Receta receta = new Receta();
 
             try
             {
@@ -80,11 +78,9 @@ namespace ApiDigitalSilo.Controllers
                                 WHERE 
                                     r.IdReceta = @Id";
 
-                    var receta = await connection.QuerySingleOrDefaultAsync<Receta>(query, new { Id = id });
+                    receta = await connection.QuerySingleOrDefaultAsync<Receta>(query, new { Id = id });
 
-                    lst = receta;
-
-                    if (lst == null)
+                    if (receta == null)
                     {
                         // Si la receta es nula, devuelve un resultado NotFound.
                         logs.LogError("Usuario: " + username + ". Funcion: RecetaController.Get(int id). Usuario no encontrado, id " + id);
@@ -99,7 +95,7 @@ namespace ApiDigitalSilo.Controllers
                 return StatusCode(StatusCodes.Status500InternalServerError, "Error interno del servidor");
             }
 
-            return Ok(lst);
+            return Ok(receta);
         }
 
         // POST api/<CicloAplicacionController>

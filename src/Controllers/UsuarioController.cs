@@ -45,9 +45,7 @@ namespace ApiDigitalSilo.Controllers
         {
             try
             {
-                List<Usuario> list = await dbContext.Usuarios.Include(u => u.FkIdDepartamentoNavigation).Include(u => u.FkIdRolNavigation).ThenInclude(rol => rol.RolPermisos).ThenInclude(permiso => permiso.FkIdPermisoNavigation).ToListAsync();
-
-                return list;
+                return await dbContext.Usuarios.Include(u => u.FkIdDepartamentoNavigation).Include(u => u.FkIdRolNavigation).ThenInclude(rol => rol.RolPermisos).ThenInclude(permiso => permiso.FkIdPermisoNavigation).ToListAsync();
             }
             catch (Exception e)
             {
@@ -60,7 +58,7 @@ namespace ApiDigitalSilo.Controllers
         [HttpGet("{id}")]
         public async Task<ActionResult<Usuario>> Get(int id)
         {
-            Usuario us = new Usuario();
+            Usuario usuario = new Usuario();
             try
             {
                 using (SqlConnection connection = new SqlConnection(stringCon))
@@ -84,12 +82,11 @@ namespace ApiDigitalSilo.Controllers
                                     Rol r ON u.FkIdRol = r.IdRol
                                 WHERE 
                                     u.IdUsuario = @Id";
-                    var queryUser = await connection.QuerySingleOrDefaultAsync<Usuario>(sqlQuery, new
+                    usuario = await connection.QuerySingleOrDefaultAsync<Usuario>(sqlQuery, new
                     {
                         Id = id
                     });
-                    us = queryUser;
-                    if (us == null || us.Cedula == null)
+                    if (usuario == null || usuario.Cedula == null)
                     {
                         logs.LogError("Usuario: " + username + ". Funcion: UsuarioController.Get(int id). Usuario no encontrado, id " + id);
 
@@ -104,7 +101,7 @@ namespace ApiDigitalSilo.Controllers
                 return StatusCode(StatusCodes.Status500InternalServerError, "Error interno del servidor");
             }
 
-            return Ok(us);
+            return Ok(usuario);
         }
 
         [HttpPost]
